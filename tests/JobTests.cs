@@ -81,9 +81,9 @@ namespace solneto.Tests
             return new IniFile(_configPath)["Settings", "CurrentVersion"];
         }
 
-        private async Task<bool> Run(string extractPathOverride = null, IProgress<PatchProgress> progress = null)
+        private async Task<bool> Run()
         {
-            using (var downloader = new PatchDownloader(_configPath, extractPathOverride) { Logger = _log.Add, Progress = progress })
+            using (var downloader = new PatchDownloader(_configPath) { Logger = _log.Add })
                 return await downloader.CheckAndDownloadPatches();
         }
 
