@@ -51,7 +51,7 @@ namespace solneto
 
         public void SaveToFile()
         {
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
 
             foreach (var section in _sections)
             {
